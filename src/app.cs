@@ -358,7 +358,9 @@ namespace RendaRio
                 t.Tick += (s, e) => { t.Stop(); GC.Collect(); NativeMethods.SetProcessWorkingSetSize(Process.GetCurrentProcess().Handle, new IntPtr(-1), new IntPtr(-1)); Thread.Sleep(300); var p = Process.GetCurrentProcess(); p.Refresh(); Console.WriteLine("mem_mb=" + (p.WorkingSet64 / 1048576.0).ToString("0.0") + " private_mb=" + (p.PrivateMemorySize64 / 1048576.0).ToString("0.0")); Application.Exit(); };
                 app.HandleCreated += (s, e) => Console.WriteLine("ready_ms=" + sw.ElapsedMilliseconds);
                 t.Start();
-                Application.Run(app);
+                // App stays hidden and never loads: as the main form of the loop it would keep Mono's
+                // timers from ticking, so it is shown and the loop runs without a main form.
+                app.Show(); Application.Run();
                 return 0;
             }
             bool first;
@@ -370,7 +372,7 @@ namespace RendaRio
                     MessageBox.Show("ネコマウス はもう動いています（タスクトレイのネコ）", "ネコマウス");
                     return 0;
                 }
-                Application.Run(new App());
+                new App().Show(); Application.Run();
             }
             return 0;
         }

@@ -92,6 +92,47 @@ namespace RendaRio.Tests
             Assert.Equal(0, code);
         }
 
+        [Fact]
+        public void MeasurePrintsTheStartAndTheMemoryAndEnds()
+        {
+            var (code, output) = Command("--measure");
+            Assert.Matches(@"^ready_ms=\d+\r?\nmem_mb=[\d.]+ private_mb=[\d.]+", output);
+            Assert.Equal(0, code);
+        }
+
+        [Fact]
+        public void TheBadgeOfASwitchHidesAgain()
+        {
+            Run("", app =>
+            {
+                var badge = Field<Badge>(app, "badge");
+                Key("ctrl+alt+1");
+                Until(() => badge.Visible);
+                var shown = Stopwatch.StartNew();
+                Until(() => !badge.Visible);
+                Assert.False(badge.Visible);
+                Assert.InRange(shown.ElapsedMilliseconds, 800, 2500);
+            });
+        }
+
+        [Fact]
+        public void AChangeFromOutsideIsUndoneOrBecomesTheOriginal()
+        {
+            Run("keep=1", app =>
+            {
+                Key("ctrl+alt+3");
+                Until(() => NativeMethods.Read()[0] == 15);
+                NativeMethods.Write(new[] { 3, 6, 10, 1, 5 });
+                Until(() => NativeMethods.Read()[0] == 15);
+                Assert.Equal(15, NativeMethods.Read()[0]);
+                Key("ctrl+alt+0");
+                Until(() => NativeMethods.Read()[0] == 10);
+                NativeMethods.Write(new[] { 8, 6, 10, 1, 3 });
+                Until(() => IniValue("orig") == "8,6,10,1,3");
+                Assert.Equal("8,6,10,1,3", IniValue("orig"));
+            });
+        }
+
         /// <summary>
         /// Starts the program as a user does, with this ini (the first-run balloon seen) and the display
         /// at Before, runs script beside it once it is up, then ends it as 終わる does.
