@@ -77,8 +77,10 @@ namespace RendaRio
             var note = new Label { Text = "Ctrl+Alt+0 で元の設定に。トレイのネコを左クリックでも次へ切り替わります。", Left = 12, Top = y, Width = 380, Height = 36, ForeColor = Color.DimGray };
             var saveB = new Button { Text = "保存", Left = 230, Top = y + 38, Width = 80 }; saveB.Click += (s, e) => { save(work); Close(); };
             var cancel = new Button { Text = "閉じる", Left = 315, Top = y + 38, Width = 75, DialogResult = DialogResult.Cancel };
+            cancel.Click += (s, e) => Close();
             Controls.AddRange(new Control[] { note, saveB, cancel });
-            // Cancel closes the dialog through DialogResult without calling save.
+            // Cancel closes the dialog without calling save; its DialogResult alone closes only a
+            // dialog shown modally, and App shows this one with Show.
             AcceptButton = saveB; CancelButton = cancel;
             ClientSize = new Size(402, y + 74);
         }

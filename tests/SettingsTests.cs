@@ -9,7 +9,7 @@ namespace RendaRio.Tests
     public class SettingsTests
     {
         [Fact]
-        public async Task SaveHandsBackTheEditedListAndCloseHandsBackNothing()
+        public async Task SaveHandsBackTheEditedListAndCloseClosesWithNothing()
         {
             await Ui.Start(() =>
             {
@@ -29,7 +29,7 @@ namespace RendaRio.Tests
                 dlg.Controls.OfType<TextBox>().First().Text = "edited";
                 Button(dlg, "閉じる").PerformClick();
                 Assert.Null(saved);
-                dlg.Dispose();
+                Assert.True(dlg.IsDisposed);
             });
         }
 
