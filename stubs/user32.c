@@ -5,19 +5,28 @@
  *   SPI_MOUSE (3 ints) and SPI_WHEELSCROLLLINES (1 int), Windows' defaults where none is set.
  * - A hotkey is a key grab on the root window; its press posts WM_HOTKEY to the window.
  * - A change of a setting, by anyone, posts WM_SETTINGCHANGE to every window with a hotkey.
+ * - The foreground hook is called with each new focus window, on the thread that set it.
  * Messages reach a WinForms window as Mono's _SWF_PostMessageAtom client message.
  */
 #include <X11/Xlib.h>
 #include <X11/Xatom.h>
 #include <X11/keysym.h>
+#include <mono/metadata/appdomain.h>
+#include <mono/metadata/class.h>
+#include <mono/metadata/image.h>
+#include <mono/metadata/object.h>
+#include <mono/metadata/reflection.h>
+#include <mono/metadata/threads.h>
 #include <poll.h>
 #include <pthread.h>
 #include <stdint.h>
 
+typedef void (*WinEventProc)(void *hook, uint32_t ev, void *hwnd, int32_t obj, int32_t child, uint32_t thread, uint32_t time);
+
 /* The stand-in's own connection; every use holds lock. */
 static Display *dpy;
 static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
-static Atom post, wmpid;
+static Atom post, active, wmpid;
 
 /* The settings: their GET and SET actions, how many ints, Windows' defaults, the property. */
 static struct { unsigned get, set; int n; long def[3]; const char *name; Atom atom; } spi[] = {
@@ -28,6 +37,15 @@ static struct { unsigned get, set; int n; long def[3]; const char *name; Atom at
 
 static struct { Window w; int id; unsigned mods; long lparam; KeyCode key; } keys[32];
 static int nkeys;
+
+/* The foreground hook, the control on its thread and the MethodInvoker over fire, and the
+   windows still to report. */
+static WinEventProc hook;
+static MonoDomain *domain;
+static uint32_t control, invoker;
+static MonoMethod *begin_invoke;
+static Window queue[16];
+static unsigned head, tail;
 
 static XErrorHandler prev;
 static int failed;
@@ -55,6 +73,28 @@ static void post_message(Window w, long msg, long wparam, long lparam)
     e.xclient.type = ClientMessage; e.xclient.window = w; e.xclient.message_type = post; e.xclient.format = 32;
     e.xclient.data.l[0] = w; e.xclient.data.l[1] = msg; e.xclient.data.l[2] = wparam; e.xclient.data.l[3] = lparam;
     XSendEvent(dpy, w, False, NoEventMask, &e);
+}
+
+/* Runs on the program's UI thread, through Control.BeginInvoke: reports the oldest window. */
+static void fire(void)
+{
+    pthread_mutex_lock(&lock);
+    Window w = head != tail ? queue[head++ % 16] : None;
+    pthread_mutex_unlock(&lock);
+    if (w != None && hook) hook((void *)&hook, 3, (void *)w, 0, 0, 0, 0);
+}
+
+/* A short-lived thread: attach, hand fire to the UI thread, detach. */
+static void *deliver(void *arg)
+{
+    MonoThread *t = mono_thread_attach(domain);
+    pthread_mutex_lock(&lock);
+    void *args[] = { mono_gchandle_get_target(invoker) };
+    MonoObject *ctl = mono_gchandle_get_target(control), *exc = NULL;
+    pthread_mutex_unlock(&lock);
+    mono_runtime_invoke(begin_invoke, ctl, args, &exc);
+    mono_thread_detach(t);
+    return NULL;
 }
 
 /* Handles what the display reported: hotkey presses, changed settings, destroyed windows. Errors
@@ -85,14 +125,33 @@ static void drain(void)
     XSetErrorHandler(prev);
 }
 
+static Window foreground(void)
+{
+    Window w = None; int revert, format; Atom type; unsigned long n, after; unsigned char *data = NULL;
+    if (XGetWindowProperty(dpy, DefaultRootWindow(dpy), active, 0, 1, False, XA_WINDOW, &type, &format, &n, &after, &data) == Success && data && n == 1)
+        w = *(Window *)data;
+    else
+        XGetInputFocus(dpy, &w, &revert);
+    if (data) XFree(data);
+    return w;
+}
+
 static void *watch(void *arg)
 {
+    Window last = None;
     for (;;)
     {
         struct pollfd p = { ConnectionNumber(dpy), POLLIN };
         poll(&p, 1, 100);
         pthread_mutex_lock(&lock);
         drain();
+        Window w = hook ? foreground() : None;
+        if (w != last && w != None && w != PointerRoot && tail - head < 16)
+        {
+            pthread_t t;
+            last = w; queue[tail++ % 16] = w;
+            if (pthread_create(&t, NULL, deliver, NULL) == 0) pthread_detach(t);
+        }
         pthread_mutex_unlock(&lock);
     }
     return NULL;
@@ -107,6 +166,7 @@ static int begin(void)
     if (!(dpy = XOpenDisplay(NULL))) return 0;
     for (int s = 0; s < 3; s++) spi[s].atom = XInternAtom(dpy, spi[s].name, False);
     post = XInternAtom(dpy, "_SWF_PostMessageAtom", False);
+    active = XInternAtom(dpy, "_NET_ACTIVE_WINDOW", False);
     wmpid = XInternAtom(dpy, "_NET_WM_PID", False);
     XSelectInput(dpy, DefaultRootWindow(dpy), PropertyChangeMask);
     XSync(dpy, False);
@@ -200,10 +260,26 @@ unsigned GetWindowThreadProcessId(void *h, unsigned *pid)
     return *pid;
 }
 
-/* EVENT_SYSTEM_FOREGROUND: no window is reported yet. */
-void *SetWinEventHook(unsigned min, unsigned max, void *mod, void *proc, unsigned pid, unsigned tid, unsigned flags)
+/* EVENT_SYSTEM_FOREGROUND only, one hook at a time: a later hook takes the place of the earlier. */
+void *SetWinEventHook(unsigned min, unsigned max, void *mod, WinEventProc proc, unsigned pid, unsigned tid, unsigned flags)
 {
-    static int hook;
+    MonoDomain *here = mono_domain_get();
+    MonoImage *forms = mono_image_loaded("System.Windows.Forms");
+    MonoClass *cls = mono_class_from_name(forms, "System.Windows.Forms", "Control");
+    MonoClass *marshal = mono_class_from_name(mono_get_corlib(), "System.Runtime.InteropServices", "Marshal");
+    MonoObject *ctl = mono_object_new(here, cls), *exc = NULL;
+    void *fp = (void *)fire;
+    void *args[] = { &fp, mono_type_get_object(here, mono_class_get_type(mono_class_from_name(forms, "System.Windows.Forms", "MethodInvoker"))) };
+    // The control is created here, on the caller's thread, so BeginInvoke runs fire there.
+    mono_runtime_object_init(ctl);
+    mono_runtime_invoke(mono_class_get_method_from_name(cls, "get_Handle", 0), ctl, NULL, &exc);
+    MonoObject *inv = mono_runtime_invoke(mono_class_get_method_from_name(marshal, "GetDelegateForFunctionPointer", 2), NULL, args, &exc);
+    if (!begin()) { pthread_mutex_unlock(&lock); return NULL; }
+    if (control) { mono_gchandle_free(control); mono_gchandle_free(invoker); }
+    domain = here; control = mono_gchandle_new(ctl, 0); invoker = mono_gchandle_new(inv, 0);
+    begin_invoke = mono_class_get_method_from_name(cls, "BeginInvoke", 1);
+    hook = min <= 3 && max >= 3 ? proc : NULL;
+    pthread_mutex_unlock(&lock);
     return &hook;
 }
 

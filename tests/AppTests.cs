@@ -133,6 +133,23 @@ namespace RendaRio.Tests
             });
         }
 
+        [Fact]
+        public void AnAppComingToTheFrontSwitchesToItsPresetAndIsListed()
+        {
+            foreach (var auto in new[] { "1", "0" })
+                Run("auto=" + auto + "\r\np3=はやい|15|1|5|xterm.exe", app =>
+                {
+                    using (var xterm = Process.Start("xterm", "-e sleep 30"))
+                    {
+                        Xdotool("windowfocus " + Xdotool("search --sync --pid " + xterm.Id).Trim());
+                        Until(() => On(app, () => Field<List<string>>(app, "recent").FirstOrDefault()) == "xterm.exe");
+                        Assert.Equal("xterm.exe", On(app, () => Field<List<string>>(app, "recent").FirstOrDefault()));
+                        Assert.Equal(auto == "1" ? 15 : 10, NativeMethods.Read()[0]);
+                        xterm.Kill();
+                    }
+                });
+        }
+
         /// <summary>
         /// Starts the program as a user does, with this ini (the first-run balloon seen) and the display
         /// at Before, runs script beside it once it is up, then ends it as 終わる does.
