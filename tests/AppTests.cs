@@ -14,9 +14,9 @@ using Xunit;
 namespace RendaRio.Tests
 {
     /// <summary>
-    /// The program as it starts: Main runs on the test's thread while a script drives it from beside,
-    /// through the keys (xdotool), the tray menu and the display's settings, with the stand-in in
-    /// stubs/ for Windows. The ini lives in a folder of the tests' own.
+    /// The program as it starts: Main runs on the tests' UI thread while a script on the test's thread
+    /// drives it through the keys (xdotool), the tray menu and the display's settings, with the
+    /// stand-in in stubs/ for Windows. The ini lives in a folder of the tests' own.
     /// </summary>
     public class AppTests
     {
