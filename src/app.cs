@@ -187,9 +187,9 @@ namespace RendaRio
                 using (var p = Process.GetProcessById((int)pid)) exe = p.ProcessName.ToLowerInvariant() + ".exe";
             }
             catch { return; }
-            // Our own windows and explorer with a zero handle are ignored, so tray clicks do not
-            // change the preset.
-            if (exe == self || (exe == "explorer.exe" && hwnd == IntPtr.Zero)) return;
+            // Our own windows and explorer, which holds the taskbar and the tray, are ignored, so
+            // tray clicks do not change the preset.
+            if (exe == self || exe == "explorer.exe") return;
             // The list stays newest first, holds no duplicates and is capped at 12.
             recent.Remove(exe); recent.Insert(0, exe);   // 設定画面の「いま開いているアプリ」
             if (recent.Count > 12) recent.RemoveAt(12);
