@@ -56,6 +56,8 @@ namespace RendaRio
                 add.Click += (s, e) =>
                 {
                     var m = new ContextMenuStrip();
+                    // The menu is made on each click, so it is disposed once it closes.
+                    m.Closed += (s2, e2) => BeginInvoke((Action)m.Dispose);
                     if (recent.Count == 0) m.Items.Add(new ToolStripMenuItem("（まだありません。使いたいアプリを一度前に出してから）") { Enabled = false });
                     foreach (var r in recent)
                     {
