@@ -18,7 +18,7 @@ namespace RendaRio
     internal class App : Form
     {
         static readonly string Dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SolsavikTools");
-        static readonly string IniP = Path.Combine(Dir, "mouse-speed.ini");
+        static readonly string IniPath = Path.Combine(Dir, "mouse-speed.ini");
 
         readonly NotifyIcon tray = new NotifyIcon();
         readonly Badge badge = new Badge();
@@ -37,7 +37,7 @@ namespace RendaRio
         readonly System.Windows.Forms.Timer recheck = new System.Windows.Forms.Timer { Interval = 400 };
         public static bool TestMode;  // --measure の時
         string Get(string k) { return ini.TryGetValue(k, out string v) ? v : ""; }
-        void Set(string k, string v) { ini[k] = v; try { Directory.CreateDirectory(Dir); File.WriteAllText(IniP, Logic.ToIni(ini)); } catch { } }
+        void Set(string k, string v) { ini[k] = v; try { Directory.CreateDirectory(Dir); File.WriteAllText(IniPath, Logic.ToIni(ini)); } catch { } }
 
         public App()
         {
@@ -46,7 +46,7 @@ namespace RendaRio
             FormBorderStyle = FormBorderStyle.FixedToolWindow;
             Opacity = 0; // 見せない
             Text = "ネコマウス";
-            try { ini = Logic.ParseIni(File.ReadAllText(IniP)); } catch { }
+            try { ini = Logic.ParseIni(File.ReadAllText(IniPath)); } catch { }
             ps = Logic.Load(ini);
             // 前回戻さずに終わった時は、その時にしまった元の設定を使う
             int[] keep = Get("orig").Split(',').Select(s => int.TryParse(s, out int p) ? p : int.MinValue).ToArray();
@@ -158,7 +158,7 @@ namespace RendaRio
         /// <summary>切り替えた時にポインターのそばに知らせる</summary>
         void ShowBadge(string t)
         {
-            badge.Text2 = t;
+            badge.Message = t;
             int w; using (var g = CreateGraphics()) using (var f = new Font("Yu Gothic UI", 15f, FontStyle.Bold, GraphicsUnit.Pixel))
                 w = (int)g.MeasureString(t, f).Width + 28;
             Point p = Cursor.Position;

@@ -8,7 +8,7 @@ namespace RendaRio
     // does not steal focus and is not capturable
     internal class Badge : Form
     {
-        public string Text2 = "";
+        public string Message = "";
 
         /// <summary>
         /// Magenta is the transparency key, so pixels outside the rounded path show through.
@@ -69,7 +69,7 @@ namespace RendaRio
             }
             using (Font f = new Font("Yu Gothic UI", 15, FontStyle.Bold, GraphicsUnit.Pixel))
             using (StringFormat sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center })
-                g.DrawString(Text2, f, Brushes.White, new RectangleF(0, 0, Width, Height), sf);
+                g.DrawString(Message, f, Brushes.White, new RectangleF(0, 0, Width, Height), sf);
         }
     }
 }

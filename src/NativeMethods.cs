@@ -31,11 +31,11 @@ namespace RendaRio
         public static int[] Read()
         {
             // Fallbacks of 10 and 3 remain if a query fails.
-            int speed = 10; int mouse = 3; int[] curve = new int[3];
+            int speed = 10; int wheel = 3; int[] curve = new int[3];
             SystemParametersInfo(0x0070, 0, ref speed, 0);
             SystemParametersInfo(0x0003, 0, curve, 0);
-            SystemParametersInfo(0x0068, 0, ref mouse, 0);
-            return new int[] { speed, curve[0], curve[1], curve[2], mouse };
+            SystemParametersInfo(0x0068, 0, ref wheel, 0);
+            return new int[] { speed, curve[0], curve[1], curve[2], wheel };
         }
         public static void Write(int[] s)
         {

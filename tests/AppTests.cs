@@ -26,7 +26,7 @@ namespace RendaRio.Tests
         static AppTests()
         {
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Path.GetTempPath(), "rendario-tests-" + Process.GetCurrentProcess().Id));
-            Ini = (string)typeof(App).GetField("IniP", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            Ini = (string)typeof(App).GetField("IniPath", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
         }
 
         [Fact]
