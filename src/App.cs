@@ -33,7 +33,7 @@ namespace RendaRio
         NativeMethods.WinEventProc fgProc;
         bool writing;                 // 自分の書き込みを差分だと思わないように
         bool ready;
-        System.DateTime wrote = System.DateTime.MinValue;
+        DateTime wrote = DateTime.MinValue;
         readonly System.Windows.Forms.Timer recheck = new System.Windows.Forms.Timer { Interval = 400 };
         public static bool TestMode;  // --measure の時
         string Get(string k) { return ini.TryGetValue(k, out string v) ? v : ""; }
@@ -59,7 +59,7 @@ namespace RendaRio
             // 終わる時・落ちた時・ログオフの時に元の設定に戻す
             Application.ApplicationExit += (s, e) => Restore();
             AppDomain.CurrentDomain.UnhandledException += (s, e) => Restore();
-            Microsoft.Win32.SystemEvents.SessionEnding += (s, e) => Restore();
+            SystemEvents.SessionEnding += (s, e) => Restore();
         }
 
         void ShowMenu()
@@ -229,7 +229,7 @@ namespace RendaRio
             // finally clears writing and stamps the time even if Write throws. OnChanged ignores
             // notices for 300 ms after that.
             try { NativeMethods.Write(st); }
-            finally { writing = false; wrote = System.DateTime.Now; }
+            finally { writing = false; wrote = DateTime.Now; }
         }
 
         /// <summary>
@@ -237,7 +237,7 @@ namespace RendaRio
         /// </summary>
         void OnChanged()
         {
-            if (writing || (System.DateTime.Now - wrote).TotalMilliseconds < 300) return;
+            if (writing || (DateTime.Now - wrote).TotalMilliseconds < 300) return;
             int[] s = NativeMethods.Read();
             if (cur < 0)
             {
@@ -270,7 +270,7 @@ namespace RendaRio
         /// messages have a window. ready makes the setup run once, and TestMode skips it.
         /// </summary>
         protected override void SetVisibleCore(bool v) { base.SetVisibleCore(false); if (!IsHandleCreated) CreateHandle(); if (ready) return; ready = true; if (TestMode) return;
-            var missed = new System.Collections.Generic.List<string>();
+            var missed = new List<string>();
             // Ids 0..4 match keys 0..4, which WndProc relies on. Failed combinations are stored
             // for the menu warning.
             for (int i = 0; i <= 4; i++)
@@ -354,7 +354,6 @@ namespace RendaRio
                 var sw = Stopwatch.StartNew();
                 var app = new App();
                 var t = new System.Windows.Forms.Timer { Interval = 2000 };
-                app.Load += (s, e) => { };
                 t.Tick += (s, e) => { t.Stop(); GC.Collect(); NativeMethods.SetProcessWorkingSetSize(Process.GetCurrentProcess().Handle, new IntPtr(-1), new IntPtr(-1)); Thread.Sleep(300); var p = Process.GetCurrentProcess(); p.Refresh(); Console.WriteLine("mem_mb=" + (p.WorkingSet64 / 1048576.0).ToString("0.0") + " private_mb=" + (p.PrivateMemorySize64 / 1048576.0).ToString("0.0")); Application.Exit(); };
                 app.HandleCreated += (s, e) => Console.WriteLine("ready_ms=" + sw.ElapsedMilliseconds);
                 t.Start();

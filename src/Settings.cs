@@ -16,7 +16,7 @@ namespace RendaRio
             Text = "ネコマウスの設定"; Font = new Font("Yu Gothic UI", 9.5f);
             FormBorderStyle = FormBorderStyle.FixedDialog; MaximizeBox = false; MinimizeBox = false;
             StartPosition = FormStartPosition.CenterScreen;
-            AutoScaleMode = System.Windows.Forms.AutoScaleMode.Dpi;
+            AutoScaleMode = AutoScaleMode.Dpi;
             try { Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch (Exception) { }
 
             // Closing without saving discards everything, since the lambdas below mutate only
@@ -28,10 +28,10 @@ namespace RendaRio
             int[] wheels = { 1, 2, 3, 4, 5, 6, 8, 10, 15, 20, -1 };
             for (int i = 0; i < work.Count; i++)
             {
-                // Copies per iteration so each closure binds its own preset and row index.
-                int idx = i; Preset p = work[idx];
-                // The label shows hotkey number idx+1, so row order must match hotkey ids.
-                var key = new Label { Text = "Ctrl+Alt+" + (idx + 1), Left = 12, Top = y + 4, Width = 74, ForeColor = Color.FromArgb(150, 90, 0) };
+                // A copy per iteration, so each closure binds its own preset.
+                Preset p = work[i];
+                // The label shows hotkey number i+1, so row order must match hotkey ids.
+                var key = new Label { Text = "Ctrl+Alt+" + (i + 1), Left = 12, Top = y + 4, Width = 74, ForeColor = Color.FromArgb(150, 90, 0) };
                 var name = new TextBox { Text = p.Name, Left = 90, Top = y, Width = 190 }; name.TextChanged += (s, e) => p.Name = name.Text;
                 var tryB = new Button { Text = "試す", Left = 290, Top = y - 1, Width = 60 }; tryB.Click += (s, e) => tryIt(p);
                 var spL = new Label { Left = 12, Top = y + 34, Width = 110, Text = "" };
@@ -61,10 +61,9 @@ namespace RendaRio
                     if (recent.Count == 0) m.Items.Add(new ToolStripMenuItem("（まだありません。使いたいアプリを一度前に出してから）") { Enabled = false });
                     foreach (var r in recent)
                     {
-                        var rr = r;
                         // Duplicates are skipped; rewriting the text fires TextChanged, which
                         // reparses Apps from the joined string.
-                        m.Items.Add(rr, null, (s2, e2) => { if (!p.Apps.Contains(rr)) { p.Apps.Add(rr); ap.Text = string.Join(", ", p.Apps); } });
+                        m.Items.Add(r, null, (s2, e2) => { if (!p.Apps.Contains(r)) { p.Apps.Add(r); ap.Text = string.Join(", ", p.Apps); } });
                     }
                     m.Show(add, new Point(0, add.Height));
                 };
