@@ -273,7 +273,7 @@ namespace RendaRio
             var missed = new List<string>();
             // Ids 0..4 match keys 0..4, which WndProc relies on. Failed combinations are stored
             // for the menu warning.
-            for (int i = 0; i <= 4; i++)
+            for (int i = 0; i <= Logic.COUNT; i++)
                 if (!NativeMethods.RegisterHotKey(Handle, i, 0x4003, (uint)(0x30 + i)))
                     missed.Add("Ctrl+Alt+" + i);
             Set("hkfail", string.Join("・", missed));
